@@ -1,0 +1,20 @@
+using PaintDotNet;
+using System;
+using System.Reflection;
+
+namespace ColorBalanceEffect
+{
+	/// <summary>
+	/// Feeds the plugin's about details from the assembly's attributes; if an attribute is absent,
+	/// the matching property throws on access.
+	/// </summary>
+	public class PluginSupportInfo
+		: IPluginSupportInfo
+	{
+		public string Author => base.GetType().Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
+		public string Copyright => base.GetType().Assembly.GetCustomAttribute<AssemblyDescriptionAttribute>().Description;
+		public string DisplayName => base.GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
+		public Version Version => base.GetType().Assembly.GetName().Version;
+		public Uri WebsiteUri => new Uri("https://ElvoZa.com/pdn");
+	}
+}

@@ -12,7 +12,7 @@ using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using PaintDotNet.UnaryPixelOps;
-using PaintDotNet.UserBlendOps;
+using static PaintDotNet.UserBlendOps;
 
 namespace BurninateEffect
 {
@@ -127,6 +127,21 @@ namespace BurninateEffect
         [DllImport("user32.dll", EntryPoint = "LoadString", CharSet = CharSet.Unicode)]
         private static extern int LoadString(nint hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
+        {
+            nint resLib = GetModuleHandle(libraryName);
+            if (resLib != 0)
+            {
+                StringBuilder lpBuffer = new StringBuilder(1024);
+                if (LoadString(resLib, ident, lpBuffer, 1024) > 0)
+                {
+                    return lpBuffer.ToString();
+                }
+            }
+            // Used when the module isn't loaded in this process or has no string with that id.
+            return defaultText;
+        }
+
         private void rtb_LinkClicked(object sender, LinkClickedEventArgs e)
         {
             // The link is opened through the host's shell service, then focus returns to the OK
@@ -157,7 +172,7 @@ namespace BurninateEffect
                     // the buffer is full or the stream ends.
                     while (totalRead < buffer.Length)
                     {
-                        var bytesRead = gzip.Read(buffer.AsSpan(totalRead));
+                        var bytesRead = gzip.Read(buffer, totalRead, buffer.Length - totalRead);
                         if (bytesRead == 0)
                         {
                             break;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Interop;
 using System.Drawing.Drawing2D;
 using System.IO.Compression;
 using System.Resources;

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Interop;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
@@ -26,6 +25,21 @@ namespace SelectionTools
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "LoadString")]
         static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+
+        private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
+        {
+            IntPtr resLib = GetModuleHandle(libraryName);
+            if (resLib != IntPtr.Zero)
+            {
+                StringBuilder lpBuffer = new StringBuilder(1024);
+                if (LoadString(resLib, ident, lpBuffer, 1024) > 0)
+                {
+                    return lpBuffer.ToString();
+                }
+            }
+            // Used when the module isn't loaded in this process or has no string with that id.
+            return defaultText;
+        }
 
         /// <summary>
         /// Effect that feathers the selection: it builds a mask from the selection, shrinks and
@@ -143,7 +157,7 @@ namespace SelectionTools
                     {
                         // A zero read means the stream ended early; the rest of the buffer stays
                         // zero bytes.
-                        int bytesRead = zip.Read(bufSpan.Slice(totalBytesRead));
+                        int bytesRead = zip.Read(buffer, totalBytesRead, buffer.Length - totalBytesRead);
                         if (bytesRead == 0)
                             break;
                         totalBytesRead += bytesRead;

@@ -114,7 +114,7 @@ namespace ColorBalanceEffect
 					// the stream ends early, the tail stays zero bytes.
 					while (readCount < spanBuffer.Length)
 					{
-						int count = decompressionStream.Read(spanBuffer.Slice(readCount));
+						int count = decompressionStream.Read(buffer, readCount, buffer.Length - readCount);
 						if (count == 0)
 						{
 							// This indicates the end of the GZipStream; we will not get any more data.

@@ -156,7 +156,7 @@ namespace TransparencyEffect
 						// until the buffer is full or the stream ends.
 						while (dataRead < span.Length)
 						{
-							int byteCount = gzip.Read(span.Slice(dataRead));
+							int byteCount = gzip.Read(buffer, dataRead, buffer.Length - dataRead);
 							if (byteCount == 0)
 								break;
 							dataRead += byteCount;

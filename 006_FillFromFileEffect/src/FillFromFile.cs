@@ -36,6 +36,21 @@ namespace FillFromFileEffect
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
+        {
+            IntPtr resLib = GetModuleHandle(libraryName);
+            if (resLib != IntPtr.Zero)
+            {
+                StringBuilder lpBuffer = new StringBuilder(1024);
+                if (LoadString(resLib, ident, lpBuffer, 1024) > 0)
+                {
+                    return lpBuffer.ToString();
+                }
+            }
+            // Used when the module isn't loaded in this process or has no string with that id.
+            return defaultText;
+        }
+
         public enum PropertyNames
         {
             Amount1, // FillFromFileFileName

@@ -33,7 +33,7 @@ namespace PaintDotNet
     }
 
     /// <summary>Names the IPluginSupportInfo type that holds a plug-in's about information.</summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly)]
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginSupportInfoAttribute : Attribute
     {
         public PluginSupportInfoAttribute(Type pluginSupportInfoProvider) { PluginSupportInfoProvider = pluginSupportInfoProvider; }

@@ -122,10 +122,10 @@ namespace PluginHost
             }
         }
 
-        /// <summary>The colours, the picture and the selection (the whole canvas when none is given).</summary>
+        /// <summary>The colours, the picture and the selection, within the canvas (all of it when none is given).</summary>
         public static void SetEnvironment(Effect effect, Surface source, Rectangle[] selection, ColorBgra primary, ColorBgra secondary)
         {
-            PdnRegion region = new PdnRegion(selection.Length > 0 ? selection : new[] { source.Bounds });
+            PdnRegion region = new PdnRegion(selection.Length > 0 ? selection.Select(r => Rectangle.Intersect(r, source.Bounds)) : new[] { source.Bounds });
             effect.EnvironmentParameters = new EffectEnvironmentParameters(primary, secondary, source, region);
         }
 

@@ -25,11 +25,7 @@ namespace PaintDotNet.Effects
         {
             for (int i = startIndex; i < startIndex + length; i++)
             {
-                Rectangle rect = Rectangle.Intersect(rois[i], DstArgs.Surface.Bounds);
-                if (!rect.IsEmpty)
-                {
-                    Render(DstArgs.Surface, SrcArgs.Surface, rect);
-                }
+                Render(DstArgs.Surface, SrcArgs.Surface, rois[i]);
             }
         }
 
@@ -149,7 +145,7 @@ namespace PaintDotNet.Effects
                         colors.Add(src[x + d, y]);
                         used.Add(weights[d + radius]);
                     }
-                    rows[y - top, x - rect.Left] = Surface.WeightedMix(colors, Normalized(used));
+                    rows[y - top, x - rect.Left] = Surface.WeightedMix(colors, used);
                 }
             }
             for (int y = rect.Top; y < rect.Bottom; y++)
@@ -163,16 +159,9 @@ namespace PaintDotNet.Effects
                         colors.Add(rows[y + d - top, x - rect.Left]);
                         used.Add(weights[d + radius]);
                     }
-                    dst[x, y] = Surface.WeightedMix(colors, Normalized(used));
+                    dst[x, y] = Surface.WeightedMix(colors, used);
                 }
             }
-        }
-
-        private static List<float> Normalized(List<float> weights)
-        {
-            float total = 0;
-            weights.ForEach(w => total += w);
-            return weights.ConvertAll(w => w / total);
         }
     }
 

@@ -31,8 +31,7 @@ namespace PaintDotNet
 
         public static ColorBgra FromBgraClamped(float b, float g, float r, float a)
         {
-            byte ToByte(float value) => (byte)Math.Max(0f, Math.Min(255f, value));
-            return FromBgra(ToByte(b), ToByte(g), ToByte(r), ToByte(a));
+            return FromBgraClamped((int)b, (int)g, (int)r, (int)a);
         }
 
         private static byte ClampToByte(int value) => (byte)(value < 0 ? 0 : value > 255 ? 255 : value);
@@ -157,7 +156,7 @@ namespace PaintDotNet
             BitmapData data = bitmap.LockBits(surface.Bounds, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             for (int y = 0; y < surface.Height; y++)
             {
-                BufferUtil.Copy(surface.GetPointPointerUnchecked(0, y), (byte*)data.Scan0 + (y * data.Stride), (ulong)surface.Stride);
+                Buffer.MemoryCopy((byte*)data.Scan0 + (y * data.Stride), surface.GetPointPointerUnchecked(0, y), surface.Stride, surface.Stride);
             }
             bitmap.UnlockBits(data);
             return surface;
@@ -179,8 +178,8 @@ namespace PaintDotNet
         /// <summary>Bilinear sample; points outside the surface take its nearest edge.</summary>
         public ColorBgra GetBilinearSampleClamped(float x, float y)
         {
-            x = Math.Max(0, Math.Min(Width - 1, float.IsNaN(x) ? 0 : x));
-            y = Math.Max(0, Math.Min(Height - 1, float.IsNaN(y) ? 0 : y));
+            x = Math.Max(0, Math.Min(Width - 1, x));
+            y = Math.Max(0, Math.Min(Height - 1, y));
             int x0 = (int)x, y0 = (int)y;
             int x1 = Math.Min(x0 + 1, Width - 1), y1 = Math.Min(y0 + 1, Height - 1);
             float fx = x - x0, fy = y - y0;
@@ -189,8 +188,8 @@ namespace PaintDotNet
         }
 
         /// <summary>
-        /// Mixes colours by weights that add up to 1; each colour counts by its alpha, so a
-        /// transparent pixel lends no colour.
+        /// Mixes colours by their weights; each colour counts by its alpha too, so a transparent
+        /// pixel lends no colour.
         /// </summary>
         internal static ColorBgra WeightedMix(IList<ColorBgra> colors, IList<float> weights)
         {
@@ -230,8 +229,6 @@ namespace PaintDotNet
                 ((byte*)dst)[i] = 0;
             }
         }
-
-        internal static void Copy(void* dst, void* src, ulong length) => Buffer.MemoryCopy(src, dst, length, length);
     }
 
     /// <summary>What an effect renders into and reads from.</summary>

@@ -30,6 +30,10 @@ namespace PaintDotNet.PropertySystem
             get { return value; }
             set
             {
+                if (ReadOnly)
+                {
+                    throw new InvalidOperationException($"{Name} is read-only");
+                }
                 Validate(value);
                 this.value = value;
                 ValueChanged?.Invoke(this, EventArgs.Empty);
@@ -152,7 +156,7 @@ namespace PaintDotNet.PropertySystem
         protected internal abstract void Apply(PropertyCollection props);
     }
 
-    /// <summary>The target is read-only while the source is true (while it is false when inverse).</summary>
+    /// <summary>The target is read-only while the source is false (while it is true when inverse).</summary>
     public sealed class ReadOnlyBoundToBooleanRule : PropertyCollectionRule
     {
         private readonly string targetPropertyName;
@@ -168,7 +172,7 @@ namespace PaintDotNet.PropertySystem
 
         protected internal override void Apply(PropertyCollection props)
         {
-            props[targetPropertyName].ReadOnly = (bool)props[sourcePropertyName].Value != inverse;
+            props[targetPropertyName].ReadOnly = (bool)props[sourcePropertyName].Value == inverse;
         }
     }
 

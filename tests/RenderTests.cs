@@ -64,6 +64,9 @@ namespace Tests
             Assert.Equal(alternateDirection, result[46, 22].R > 128);
             Assert.Equal(grey[28, 22], result[28, 22]);
             Assert.Equal(grey[4, 4], result[4, 4]);
+            // Beside the right image edge the bottom is still shaded.
+            Surface toEdge = Render("Bevel Selection", grey, new[] { new Rectangle(8, 8, 56, 30) }, "Direction=" + alternateDirection);
+            Assert.True(toEdge[61, 36].R < 128);
         }
 
         [Fact]

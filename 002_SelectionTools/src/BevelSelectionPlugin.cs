@@ -100,7 +100,7 @@ namespace SelectionTools
 
             List<PropertyCollectionRule> propRules = new List<PropertyCollectionRule>();
             // Ties the KeepAlpha control's read-only state to the KeepImage checkbox.
-            propRules.Add(new ReadOnlyBoundToBooleanRule("KeepAlpha", "KeepImage", true));
+            propRules.Add(new ReadOnlyBoundToBooleanRule("KeepAlpha", "KeepImage", false));
 
             return new PropertyCollection(props, propRules);
         }
@@ -468,10 +468,10 @@ namespace SelectionTools
                         {
                             int cx = x + xkernel;
                             // Right of the image is treated as a lit outside pixel in this
-                            // direction.
+                            // direction; the jump makes the next step land on the last column.
                             if (cx >= scratch.Width)
                             {
-                                xkernel -= cx;
+                                xkernel -= cx - scratch.Width;
                                 color = scratchHighlightColor;
                                 isBlack = false;
                             }

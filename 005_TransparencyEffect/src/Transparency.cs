@@ -265,7 +265,7 @@ namespace TransparencyEffect
               List<PropertyCollectionRule> propRules = new List<PropertyCollectionRule>();
 
               // Amount3 must be disabled if Amount2 is true:
-              propRules.Add(new ReadOnlyBoundToBooleanRule(PropertyNames.Amount3, PropertyNames.Amount2, false));
+              propRules.Add(new ReadOnlyBoundToBooleanRule(PropertyNames.Amount3, PropertyNames.Amount2, true));
 
               return new PropertyCollection(props, propRules);
             } // OnCreatePropertyCollection

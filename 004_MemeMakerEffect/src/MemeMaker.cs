@@ -183,7 +183,7 @@ namespace MemeMakerEffect
                 // Clears the captions left by the previous settings, because wrk is kept between
                 // runs.
                 wrk.Fill(ColorBgra.Transparent);
-                SolidBrush blackBrush = new SolidBrush(ColorBgra.Black.ToColor());
+                using SolidBrush blackBrush = new SolidBrush(ColorBgra.Black.ToColor());
                 int amountTop1 = Amount2;
                 // The shadow's outline is the font size divided by 8, which is wider than the
                 // size/9 outline used for the visible text. For a size of 36 this is 4.5 here
@@ -192,13 +192,14 @@ namespace MemeMakerEffect
                 float widthTop = amountTop1 / 8.0f;
                 int amountBottom1 = Amount4;
                 float widthBottom = amountBottom1 / 8.0f;
-                Graphics g = new RenderArgs(wrk).Graphics;
+                using Graphics g = new RenderArgs(wrk).Graphics;
                 // The clip covers the whole work surface, so this layer is built for the full
                 // image and not for one tile.
-                g.Clip = new Region(new Rectangle(0, 0, wrk.Width, wrk.Height));
+                g.SetClip(new Rectangle(0, 0, wrk.Width, wrk.Height));
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 // Set font
-                Font myFont = new Font("Impact", amountBottom1);
+                using Font myFont = new Font("Impact", amountBottom1);
+                using FontFamily impact = new FontFamily("Impact");
 
                 // Local Variables for Meme Maker
                 string localString1 = Amount1;
@@ -218,7 +219,7 @@ namespace MemeMakerEffect
                 int ypot = rect.Top;
                 int ypobot = (int)(rect.Bottom - size.Height);
 
-                StringFormat localFormat1 = new StringFormat();
+                using StringFormat localFormat1 = new StringFormat();
 
                 if (Amount6)
                 {
@@ -227,17 +228,17 @@ namespace MemeMakerEffect
                     // becomes the horizontal centre of the selection.
                     xpot = rect.Width / 2 + rect.Left;
                 }
-                Pen drawingPen = new Pen(blackBrush, widthTop);
+                using Pen drawingPen = new Pen(blackBrush, widthTop);
                 drawingPen.LineJoin = LineJoin.Round;
 
-                Pen drawingPen2 = new Pen(blackBrush, widthBottom);
+                using Pen drawingPen2 = new Pen(blackBrush, widthBottom);
                 drawingPen2.LineJoin = LineJoin.Round;
                 GraphicsPath objpath = new GraphicsPath();
 
 
                 objpath.AddString(
                     localString1,
-                    new FontFamily("Impact"),
+                    impact,
                     (int)FontStyle.Regular,
                     g.DpiY * amountTop1 / 72.0f,
                     new Point(xpot + (int)widthTop, ypot + (int)widthTop),
@@ -247,16 +248,18 @@ namespace MemeMakerEffect
                 g.DrawPath(drawingPen, objpath);
                 g.FillPath(blackBrush, objpath);
 
+                objpath.Dispose();
                 objpath = new GraphicsPath();
                 objpath.AddString(
                     localString2,
-                    new FontFamily("Impact"),
+                    impact,
                     (int)FontStyle.Regular,
                     g.DpiY * amountBottom1 / 72.0f,
                     new Point(xpot + (int)widthBottom, ypobot + (int)widthBottom),
                     localFormat1);
                 g.DrawPath(drawingPen2, objpath);
                 g.FillPath(blackBrush, objpath);
+                objpath.Dispose();
             }
             base.OnSetRenderInfo(token, dstArgs, srcArgs);
         }
@@ -283,10 +286,10 @@ namespace MemeMakerEffect
             // Color changes
             ColorBgra pc = EnvironmentParameters.PrimaryColor;
             ColorBgra sc = EnvironmentParameters.SecondaryColor;
-            SolidBrush primaryBrush = new SolidBrush(pc.ToColor());
-            SolidBrush secondaryBrush = new SolidBrush(sc.ToColor());
-            SolidBrush blackBrush = new SolidBrush(ColorBgra.Black.ToColor());
-            SolidBrush whiteBrush = new SolidBrush(ColorBgra.White.ToColor());
+            using SolidBrush primaryBrush = new SolidBrush(pc.ToColor());
+            using SolidBrush secondaryBrush = new SolidBrush(sc.ToColor());
+            using SolidBrush blackBrush = new SolidBrush(ColorBgra.Black.ToColor());
+            using SolidBrush whiteBrush = new SolidBrush(ColorBgra.White.ToColor());
             Rectangle rect1 = EnvironmentParameters.SelectionBounds;
 
             // Assign colors
@@ -349,14 +352,15 @@ namespace MemeMakerEffect
             float widthBottom = amountBottom1 / 9.0f;
             if (Amount5) localString1 = localString1.ToUpper();
             if (Amount5) localString2 = localString2.ToUpper();
-            Graphics g = new RenderArgs(dst).Graphics;
+            using Graphics g = new RenderArgs(dst).Graphics;
             // Clipping to this tile lets every tile draw the full captions while changing only its
             // own pixels. The text positions are taken from the whole selection, so neighbouring
             // tiles line up.
-            g.Clip = new Region(rect);
+            g.SetClip(rect);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Set font
-            Font myFont = new Font("Impact", amountBottom1);
+            using Font myFont = new Font("Impact", amountBottom1);
+            using FontFamily impact = new FontFamily("Impact");
 
             // The bottom position must match the one used for the shadow layer, so the same font
             // and measurement are used here.
@@ -369,7 +373,7 @@ namespace MemeMakerEffect
             // bottom edge.
             int ypobot = (int)(rect1.Bottom - size.Height);
 
-            StringFormat sf = new StringFormat();
+            using StringFormat sf = new StringFormat();
 
             if (Amount6)
             {
@@ -380,15 +384,15 @@ namespace MemeMakerEffect
 
             // TOP TEXT DRAW CODE
             {
-                Pen drawingPen = new Pen(localBrush, widthTop);
+                using Pen drawingPen = new Pen(localBrush, widthTop);
                 drawingPen.LineJoin = LineJoin.Round;
 
-                GraphicsPath objpath = new GraphicsPath();
+                using GraphicsPath objpath = new GraphicsPath();
 
 
                 objpath.AddString(
                         localString1,
-                        new FontFamily("Impact"),
+                        impact,
                         (int)FontStyle.Regular,
                         (g.DpiY * amountTop1) / 72.0f,
                         new Point(xpot, ypot),
@@ -403,14 +407,14 @@ namespace MemeMakerEffect
 
             // BOTTOM TEXT DRAW CODE
             {
-                Pen drawingPen = new Pen(localBrush, widthBottom);
+                using Pen drawingPen = new Pen(localBrush, widthBottom);
                 drawingPen.LineJoin = LineJoin.Round;
 
-                GraphicsPath objpath = new GraphicsPath();
+                using GraphicsPath objpath = new GraphicsPath();
 
                 objpath.AddString(
                         localString2,
-                        new FontFamily("Impact"),
+                        impact,
                         (int)FontStyle.Regular,
                         (g.DpiY * amountBottom1) / 72.0f,
                         new Point(xpot, ypobot),

@@ -314,6 +314,7 @@ namespace FillFromFileEffect
 
         private void GetImageFromFile()
         {
+            _img?.Dispose();
             _img = null;
             Bitmap source = null;
 
@@ -331,6 +332,7 @@ namespace FillFromFileEffect
                 // The pixels are copied into a Surface so sampling does not touch the Bitmap
                 // during render.
                 _img = Surface.CopyFromBitmap(source);
+                source.Dispose();
             }
             else
             {

@@ -1,5 +1,6 @@
-/* Stand-in for the two Windows calls that the plug-ins' help windows make (kernel32.dll's
-   GetModuleHandleW and user32.dll's LoadStringW), mapped here by each plug-in's Mono dllmap. */
+/* Stand-in for the Windows calls that the plug-ins' help windows make (kernel32.dll's
+   GetModuleHandleW, user32.dll's LoadStringW and DestroyIcon), mapped here by each plug-in's Mono
+   dllmap. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <stdint.h>
@@ -27,4 +28,19 @@ int LoadString(void *module, unsigned int uID, uint16_t *buffer, int bufferMax)
     if (buffer != 0 && bufferMax > 0)
         buffer[0] = 0;
     return 0;
+}
+
+/* Under Mono an icon handle from Bitmap.GetHicon is libgdiplus's own copy of the bitmap (an Icon
+   made from it copies it again), so destroying the handle disposes that copy. */
+int DestroyIcon(void *icon)
+{
+    int destroyed = 0;
+    void *gdiplus = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
+    if (gdiplus != 0)
+    {
+        int (*dispose)(void *) = (int (*)(void *))dlsym(gdiplus, "GdipDisposeImage");
+        destroyed = icon != 0 && dispose != 0 && dispose(icon) == 0;
+        dlclose(gdiplus);
+    }
+    return destroyed;
 }

@@ -127,6 +127,9 @@ namespace BurninateEffect
         [DllImport("user32.dll", EntryPoint = "LoadString", CharSet = CharSet.Unicode)]
         private static extern int LoadString(nint hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+        private static extern bool DestroyIcon(nint hIcon);
+
         private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
         {
             nint resLib = GetModuleHandle(libraryName);
@@ -224,13 +227,16 @@ namespace BurninateEffect
                 helpBox.MinimizeBox = false;
                 helpBox.StartPosition = FormStartPosition.CenterParent;
 
-                if (BurninateEffectPlugin.StaticIcon == null)
+                using Bitmap iconBitmap = (Bitmap)BurninateEffectPlugin.StaticIcon;
+                nint hIcon = 0;
+                if (iconBitmap == null)
                 {
                     helpBox.ShowIcon = false;
                 }
                 else
                 {
-                    helpBox.Icon = Icon.FromHandle(((Bitmap)BurninateEffectPlugin.StaticIcon).GetHicon());
+                    hIcon = iconBitmap.GetHicon();
+                    helpBox.Icon = Icon.FromHandle(hIcon);
                 }
 
 
@@ -246,6 +252,7 @@ namespace BurninateEffect
                 btn_HelpBoxOKButton.Location = new Point(472, 359);
                 btn_HelpBoxOKButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;  // Anchor to bottom right
                 helpBox.Controls.Add(btn_HelpBoxOKButton);
+                helpBox.CancelButton = btn_HelpBoxOKButton;
 
 
                 // Finally, make a feature-rich richtextbox that will contain the actual message that we wish to display in the window
@@ -272,6 +279,7 @@ namespace BurninateEffect
                 helpBox.ResumeLayout();
 
                 helpBox.ShowDialog();
+                DestroyIcon(hIcon);
             }
         }
 

@@ -525,6 +525,9 @@ namespace SelectionTools
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
         {
             IntPtr resLib = GetModuleHandle(libraryName);
@@ -616,10 +619,14 @@ namespace SelectionTools
                 dialog.StartPosition = FormStartPosition.CenterParent;
 
                 /* Convert to Icon from Bitmap */
-                if (StaticIcon != null)
+                using Bitmap iconBitmap = (Bitmap)StaticIcon;
+                IntPtr hIcon = IntPtr.Zero;
+                if (iconBitmap != null)
                 {
-                    // GetHicon creates a native icon handle from the plugin bitmap.
-                    dialog.Icon = System.Drawing.Icon.FromHandle(((Bitmap)StaticIcon).GetHicon());
+                    // GetHicon creates a native icon handle from the plugin bitmap; it is
+                    // destroyed once the dialog has closed.
+                    hIcon = iconBitmap.GetHicon();
+                    dialog.Icon = System.Drawing.Icon.FromHandle(hIcon);
                 }
                 else
                 {
@@ -661,6 +668,7 @@ namespace SelectionTools
                 dialog.Controls.Add(this.rtb_HelpBox);
                 dialog.ResumeLayout();
                 dialog.ShowDialog();
+                DestroyIcon(hIcon);
             }
         }
         protected override void OnCustomizeConfigUIWindowProperties(PropertyCollection props)

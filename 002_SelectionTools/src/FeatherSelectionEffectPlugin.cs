@@ -26,6 +26,9 @@ namespace SelectionTools
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "LoadString")]
         static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+        static extern bool DestroyIcon(IntPtr hIcon);
+
         private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
         {
             IntPtr resLib = GetModuleHandle(libraryName);
@@ -201,9 +204,12 @@ namespace SelectionTools
                 form.MinimizeBox = false;
                 form.StartPosition = FormStartPosition.CenterParent;
                 // Setting icon
-                if (StaticIcon != null)
+                using Bitmap iconBitmap = (Bitmap)StaticIcon;
+                IntPtr hIcon = IntPtr.Zero;
+                if (iconBitmap != null)
                 {
-                    Icon icon = Icon.FromHandle(((Bitmap)StaticIcon).GetHicon());
+                    hIcon = iconBitmap.GetHicon();
+                    Icon icon = Icon.FromHandle(hIcon);
                     form.Icon = icon;
                 }
                 else
@@ -216,6 +222,7 @@ namespace SelectionTools
                 btn_HelpBoxOKButton.Text = LoadLocalizedString(@"user32.dll", 800, "OK");
                 // Cancel lets both the button and the Escape key close the dialog.
                 btn_HelpBoxOKButton.DialogResult = DialogResult.Cancel;
+                form.CancelButton = btn_HelpBoxOKButton;
                 btn_HelpBoxOKButton.Size = new Size(84, 24);
                 btn_HelpBoxOKButton.Location = new Point(472, 359);
                 btn_HelpBoxOKButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
@@ -239,6 +246,7 @@ namespace SelectionTools
 
                 form.ResumeLayout();
                 form.ShowDialog();
+                DestroyIcon(hIcon);
             }
         }
 

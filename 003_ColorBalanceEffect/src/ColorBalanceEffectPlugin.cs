@@ -73,6 +73,8 @@ namespace ColorBalanceEffect
 		private static extern IntPtr GetModuleHandle(string lpModuleName);
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+		[DllImport("user32.dll")]
+		private static extern bool DestroyIcon(IntPtr hIcon);
 
 		private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
 		{
@@ -157,11 +159,14 @@ namespace ColorBalanceEffect
 				formTutorial.ShowInTaskbar = false;
 				formTutorial.MinimizeBox = false;
 				formTutorial.StartPosition = FormStartPosition.CenterParent;
-				if (ColorBalanceEffectPlugin.StaticIcon != null)
+				using Bitmap iconBitmap = (Bitmap)ColorBalanceEffectPlugin.StaticIcon;
+				IntPtr hIcon = IntPtr.Zero;
+				if (iconBitmap != null)
 				{
 					// StaticIcon builds a fresh bitmap here, and its HICON is handed straight to
-					// the form's icon.
-					formTutorial.Icon = Icon.FromHandle(((Bitmap)ColorBalanceEffectPlugin.StaticIcon).GetHicon());
+					// the form's icon; both are released once the form has closed.
+					hIcon = iconBitmap.GetHicon();
+					formTutorial.Icon = Icon.FromHandle(hIcon);
 				}
 				else
 				{
@@ -197,6 +202,7 @@ namespace ColorBalanceEffect
 
 				formTutorial.ResumeLayout();
 				formTutorial.ShowDialog();
+				DestroyIcon(hIcon);
 			}
 		}
 

@@ -110,6 +110,9 @@ namespace TransparencyEffect
                                                 uint uID, StringBuilder lpBuffer, 
                                                 int nBufferMax);
 
+			[DllImport("user32.dll")]
+			private static extern bool DestroyIcon(IntPtr hIcon);
+
             private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
             {
                    // GetModuleHandle only finds a module already loaded in this process; it never
@@ -202,10 +205,12 @@ namespace TransparencyEffect
                         HelpBox.ShowInTaskbar = false;
                         HelpBox.MinimizeBox = false;
                         HelpBox.StartPosition = FormStartPosition.CenterParent;
-                        if (StaticIcon is Bitmap bm)
+                        using Image iconImage = StaticIcon;
+                        IntPtr hIcon = IntPtr.Zero;
+                        if (iconImage is Bitmap bm)
                         {
                             // Convert the bitmap to an icon handle
-                            IntPtr hIcon = bm.GetHicon();
+                            hIcon = bm.GetHicon();
                             // Create a new Icon from the handle
                             HelpBox.Icon = Icon.FromHandle(hIcon);
                         }
@@ -247,6 +252,7 @@ namespace TransparencyEffect
                         HelpBox.ResumeLayout();
 
                         HelpBox.ShowDialog();
+                        DestroyIcon(hIcon);
                 }
             } // OnWindowHelpButtonClicked 
                       

@@ -36,6 +36,9 @@ namespace FillFromFileEffect
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
         {
             IntPtr resLib = GetModuleHandle(libraryName);
@@ -150,9 +153,12 @@ namespace FillFromFileEffect
                 form.ShowInTaskbar = false;
                 form.MinimizeBox = false;
                 form.StartPosition = FormStartPosition.CenterParent;
-                if (StaticIcon != null)
+                using Bitmap iconBitmap = (Bitmap)StaticIcon;
+                IntPtr hIcon = IntPtr.Zero;
+                if (iconBitmap != null)
                 {
-                    form.Icon = Icon.FromHandle(((Bitmap)StaticIcon).GetHicon());
+                    hIcon = iconBitmap.GetHicon();
+                    form.Icon = Icon.FromHandle(hIcon);
                 }
                 else
                 {
@@ -170,6 +176,7 @@ namespace FillFromFileEffect
                 btn_HelpBoxOKButton.Location = new Point(472, 359);
                 btn_HelpBoxOKButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
                 form.Controls.Add(btn_HelpBoxOKButton);
+                form.CancelButton = btn_HelpBoxOKButton;
 
                 rtb_HelpBox = new RichTextBox();
                 rtb_HelpBox.Size = new Size(564, 350);
@@ -191,6 +198,7 @@ namespace FillFromFileEffect
                 form.Controls.Add(rtb_HelpBox);
                 form.ResumeLayout();
                 form.ShowDialog();
+                DestroyIcon(hIcon);
             }
         }
 

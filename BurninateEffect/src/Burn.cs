@@ -196,9 +196,8 @@ namespace BurninateEffect
         {
             // First get the help text that is going to be displayed in the help window
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string resourceName = helpContent;
             string resourceValue = "";
-            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
+            using (Stream stream = assembly.GetManifestResourceStream(helpContent))
             {
                 using (StreamReader reader = new StreamReader(stream))
                 {
@@ -425,14 +424,14 @@ namespace BurninateEffect
 			cloudsProps = cloudsEffect.CreatePropertyCollection();
 
 			// Set it to our required values
-			PropertyBasedEffectConfigToken engineToken1 = new PropertyBasedEffectConfigToken(cloudsProps);
-			engineToken1.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.Scale, Amount1);
-			engineToken1.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.Roughness, Amount2);
-			engineToken1.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.MixingMode, normalOp);
-			engineToken1.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.Seed, (int)Amount3);
+			PropertyBasedEffectConfigToken cloudsToken = new PropertyBasedEffectConfigToken(cloudsProps);
+			cloudsToken.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.Scale, Amount1);
+			cloudsToken.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.Roughness, Amount2);
+			cloudsToken.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.MixingMode, normalOp);
+			cloudsToken.SetPropertyValue(PaintDotNet.Effects.CloudsEffect.PropertyNames.Seed, (int)Amount3);
 	
 		    // This just initializes the plugin setRenderInfo; it doesn't do the rendering.
-		    cloudsEffect.SetRenderInfo(engineToken1, new RenderArgs(dst), new RenderArgs(src));
+		    cloudsEffect.SetRenderInfo(cloudsToken, new RenderArgs(dst), new RenderArgs(src));
         }
 
 
@@ -485,11 +484,11 @@ namespace BurninateEffect
                         // Lifts the red-channel mid-tones into the green channel: a value of 140
                         // becomes 0 and about 255 becomes 255 (115 × 2.2173 ≈ 255), so dark areas
                         // stay red and only bright ones turn yellow.
-                        f.G = Clamp2Byte((double)(f.G - 140) * 2.2173);
+                        f.G = Clamp2Byte((f.G - 140) * 2.2173);
                         // This reads the green value already rescaled on the line above, not the
                         // overlay result, so blue only appears where the new green passes 204; at
                         // 255 it is 51 × 5 = 255, giving white-hot cores.
-                        f.B = Clamp2Byte((double)(f.G - 204) * 5);
+                        f.B = Clamp2Byte((f.G - 204) * 5);
                     }
 
                     // Transparent flames

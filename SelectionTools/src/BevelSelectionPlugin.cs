@@ -90,8 +90,8 @@ namespace SelectionTools
             List<Property> props = new List<Property>();
 
             props.Add(new Int32Property(PropertyNames.BevelWidth, 5, 1, 50));
-            props.Add(new Int32Property(PropertyNames.HighlightColor, ColorBgra.ToOpaqueInt32(ColorBgra.FromBgra(255, 255, 255, 255)), 0, 0xffffff));
-            props.Add(new Int32Property(PropertyNames.ShadowColor, ColorBgra.ToOpaqueInt32(ColorBgra.FromBgra(0, 0, 0, 255)), 0, 0xffffff));
+            props.Add(new Int32Property(PropertyNames.HighlightColor, ColorBgra.ToOpaqueInt32(ColorBgra.White), 0, 0xffffff));
+            props.Add(new Int32Property(PropertyNames.ShadowColor, ColorBgra.ToOpaqueInt32(ColorBgra.Black), 0, 0xffffff));
             props.Add(new DoubleProperty(PropertyNames.Strength, 0.5d, 0, 1.0d));
             props.Add(new BooleanProperty(PropertyNames.Direction, false));
 
@@ -393,7 +393,7 @@ namespace SelectionTools
                     // was fully selected. This is the flag read by the shortcuts above.
                     if (isBlack)
                     {
-                        color.A = color.A |= 2;
+                        color.A |= 2;
                     }
 
                     // OR rather than assign, so bit 0 from PreRenderSelection survives. Pixels
@@ -509,7 +509,7 @@ namespace SelectionTools
                     lastIsBlack = isBlack;
                     if (isBlack)
                     {
-                        color.A = color.A |= 2;
+                        color.A |= 2;
                     }
 
                     ptr->Bgra |= color.Bgra;
@@ -596,10 +596,9 @@ namespace SelectionTools
         /// </summary>
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
-            System.Reflection.Assembly info = System.Reflection.Assembly.GetExecutingAssembly();
-            var resourceName = helpContent;
+            System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
             string text = "";
-            using (Stream stream = info.GetManifestResourceStream(resourceName))
+            using (Stream stream = assembly.GetManifestResourceStream(helpContent))
             using (StreamReader reader = new StreamReader(stream))
             {
                 text = reader.ReadToEnd();
@@ -723,7 +722,7 @@ namespace SelectionTools
                 ColorBgra[] table = new ColorBgra[256];
                 for (int i = 0; i < 256; ++i)
                 {
-                    table[i] = ColorBgra.Lerp(shadowColor, highlightColor, (double)i / 255.0d);
+                    table[i] = ColorBgra.Lerp(shadowColor, highlightColor, i / 255.0d);
                 }
 
                 return table;
@@ -834,10 +833,10 @@ namespace SelectionTools
                                     }
                                 }
                                 // 2D total
-                                int i2 = this.weights[i];
+                                int columnWeight = this.weights[i];
 
-                                totalWeight += i2 * sums[i];
-                                weightedSum += i2 * sumWeights[i];
+                                totalWeight += columnWeight * sums[i];
+                                weightedSum += columnWeight * sumWeights[i];
                             }
                         }
 
@@ -874,7 +873,7 @@ namespace SelectionTools
                         }
 
                         // Rest of pixel in this roi row
-                        ColorBgra* dstPtrDec = dstPtr + 1;
+                        ColorBgra* dstPtrInc = dstPtr + 1;
                         ColorBgra* srcPtrInc = srcPtr + 1;
                         // Sliding window: drop the leftmost column, then compute only the new
                         // rightmost column. This replaces a full kernelLength by kernelLength
@@ -896,10 +895,10 @@ namespace SelectionTools
                             // the old totals cannot simply be adjusted.
                             for (int i = 0; i < kernelLength - 1; i++)
                             {
-                                int i2 = this.weights[i];
+                                int columnWeight = this.weights[i];
 
-                                totalWeightShifted += i2 * sums[i];
-                                weightedSumShifted += i2 * sumWeights[i];
+                                totalWeightShifted += columnWeight * sums[i];
+                                weightedSumShifted += columnWeight * sumWeights[i];
                             }
 
                             int newX = kernelLength - 1;
@@ -930,15 +929,15 @@ namespace SelectionTools
                                     }
                                 }
 
-                                int i2 = this.weights[newX];
+                                int columnWeight = this.weights[newX];
 
-                                totalWeightShifted += i2 * sums[newX];
-                                weightedSumShifted += i2 * sumWeights[newX];
+                                totalWeightShifted += columnWeight * sums[newX];
+                                weightedSumShifted += columnWeight * sumWeights[newX];
                             }
 
                             if (totalWeightShifted == 0)
                             {
-                                *dstPtrDec = (keepOriginal) ? *srcPtrInc : ColorBgra.Transparent;
+                                *dstPtrInc = (keepOriginal) ? *srcPtrInc : ColorBgra.Transparent;
                             }
                             else
                             {
@@ -952,15 +951,15 @@ namespace SelectionTools
                                     {
                                         blended.A = (*srcPtrInc).A;
                                     }
-                                    *dstPtrDec = blended;
+                                    *dstPtrInc = blended;
                                 }
                                 else
                                 {
-                                    *dstPtrDec = sumColor;
+                                    *dstPtrInc = sumColor;
                                 }
                             }
 
-                            dstPtrDec++;
+                            dstPtrInc++;
                             srcPtrInc++;
                         }
                     }

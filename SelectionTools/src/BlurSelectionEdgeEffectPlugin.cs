@@ -58,7 +58,7 @@ namespace SelectionTools
         /// </summary>
         unsafe void Render(Surface dst, Surface src, Rectangle rect)
         {
-            PdnRegion spp = EnvironmentParameters.GetSelectionAsPdnRegion();
+            PdnRegion selectionRegion = EnvironmentParameters.GetSelectionAsPdnRegion();
             GaussianBlurEffect blurEffect = new GaussianBlurEffect();
             PropertyBasedEffectConfigToken blurEffectToken = new PropertyBasedEffectConfigToken(blurEffect.CreatePropertyCollection());
             // Radius 1 keeps the softening to roughly one pixel on each side of the edge.
@@ -80,7 +80,7 @@ namespace SelectionTools
                     // A pixel counts as interior only when left, up, right and down neighbours are
                     // all inside the selection; any unselected neighbour marks it as edge and
                     // leaves the blurred value.
-                    if (spp.IsVisible(x - 1, y) && spp.IsVisible(x, y - 1) && spp.IsVisible(x + 1, y) && spp.IsVisible(x, y + 1))
+                    if (selectionRegion.IsVisible(x - 1, y) && selectionRegion.IsVisible(x, y - 1) && selectionRegion.IsVisible(x + 1, y) && selectionRegion.IsVisible(x, y + 1))
                     {
                         *dstPtr = *srcPtr;
                     }

@@ -150,13 +150,12 @@ namespace SelectionTools
                 int msgLength = BitConverter.ToInt32(gzBuffer, 0);
                 ms.Write(gzBuffer, 4, gzBuffer.Length - 4);
                 byte[] buffer = new byte[msgLength];
-                Span<byte> bufSpan = buffer;
                 ms.Position = 0;
                 using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
                 {
                     // Stream.Read may return fewer bytes than requested, so count up the
                     // number of bytes read until the whole buffer is filled.
-                    for (int totalBytesRead = 0; totalBytesRead < bufSpan.Length;)
+                    for (int totalBytesRead = 0; totalBytesRead < buffer.Length;)
                     {
                         // A zero read means the stream ended early; the rest of the buffer stays
                         // zero bytes.
@@ -176,11 +175,10 @@ namespace SelectionTools
         /// </summary>
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
-            Assembly _assembly = Assembly.GetExecutingAssembly();
-            string resourceName = helpContent;
+            Assembly assembly = Assembly.GetExecutingAssembly();
             string result = "";
 
-            using (Stream stream = _assembly.GetManifestResourceStream(resourceName))
+            using (Stream stream = assembly.GetManifestResourceStream(helpContent))
             {
                 using (StreamReader reader = new StreamReader(stream))
                 {
@@ -209,8 +207,7 @@ namespace SelectionTools
                 if (iconBitmap != null)
                 {
                     hIcon = iconBitmap.GetHicon();
-                    Icon icon = Icon.FromHandle(hIcon);
-                    form.Icon = icon;
+                    form.Icon = Icon.FromHandle(hIcon);
                 }
                 else
                 {
@@ -259,7 +256,7 @@ namespace SelectionTools
         }
 
         #endregion
-        #region BlurSelectionEdgeEffectPlugin
+        #region Mask
         private Surface wrk;
         private Surface aux;
         private Rectangle[] rois;

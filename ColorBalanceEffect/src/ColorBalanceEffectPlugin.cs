@@ -25,7 +25,7 @@ namespace ColorBalanceEffect
     public class ColorBalanceEffectPlugin
         : PaintDotNet.Effects.PropertyBasedEffect
 	{
-	#region Staith
+	#region Statics and help box
 
 		public static string StaticName => "Color Balance";
         /// <summary>
@@ -110,11 +110,10 @@ namespace ColorBalanceEffect
 				memoryStream.Position = 0;
 				using (System.IO.Compression.GZipStream decompressionStream = new System.IO.Compression.GZipStream(memoryStream, System.IO.Compression.CompressionMode.Decompress))
 				{
-					Span<byte> spanBuffer = buffer;
 					int readCount = 0;
 					// Read may return fewer bytes than asked, so loop until the buffer is full; if
 					// the stream ends early, the tail stays zero bytes.
-					while (readCount < spanBuffer.Length)
+					while (readCount < buffer.Length)
 					{
 						int count = decompressionStream.Read(buffer, readCount, buffer.Length - readCount);
 						if (count == 0)
@@ -137,9 +136,8 @@ namespace ColorBalanceEffect
 		private void OnWindowHelpButtonClicked(System.Windows.Forms.IWin32Window owner, string helpContent)
 		{
 			Assembly assembly = Assembly.GetExecutingAssembly();
-			string resourceName = helpContent;
 			string rtfdoc = "";
-			using (System.IO.Stream stream = assembly.GetManifestResourceStream(resourceName))
+			using (System.IO.Stream stream = assembly.GetManifestResourceStream(helpContent))
 			{
 				using (StreamReader reader = new StreamReader(stream))
 				{
@@ -305,7 +303,7 @@ namespace ColorBalanceEffect
 				// The null check and reset make a second dispose call harmless.
 				if (this.contrastEffect != null)
 				{
-					((IDisposable)this.contrastEffect).Dispose();
+					this.contrastEffect.Dispose();
 					this.contrastEffect = null;
 				}
 			}
@@ -318,12 +316,12 @@ namespace ColorBalanceEffect
 			// colours.
 			this.contrastEffect.EnvironmentParameters = this.EnvironmentParameters;
 			contrastProps = contrastEffect.CreatePropertyCollection();
-			PropertyBasedEffectConfigToken parameters2 = new PropertyBasedEffectConfigToken(contrastProps);
-			parameters2.SetPropertyValue(BrightnessAndContrastAdjustment.PropertyNames.Brightness, Amount4);
-			parameters2.SetPropertyValue(BrightnessAndContrastAdjustment.PropertyNames.Contrast, Amount5);
+			PropertyBasedEffectConfigToken contrastToken = new PropertyBasedEffectConfigToken(contrastProps);
+			contrastToken.SetPropertyValue(BrightnessAndContrastAdjustment.PropertyNames.Brightness, Amount4);
+			contrastToken.SetPropertyValue(BrightnessAndContrastAdjustment.PropertyNames.Contrast, Amount5);
 			// The nested effect gets the same dst and src surfaces, so it writes its output into
 			// dst, where the colour shift then reads it.
-			contrastEffect.SetRenderInfo(parameters2, new RenderArgs(dst), new RenderArgs(src));
+			contrastEffect.SetRenderInfo(contrastToken, new RenderArgs(dst), new RenderArgs(src));
 		}
 		private unsafe void Render(Surface dst, Surface src, Rectangle rect)
 		{

@@ -11,10 +11,10 @@ namespace ColorBalanceEffect
 	public class PluginSupportInfo
 		: IPluginSupportInfo
 	{
-		public string Author => base.GetType().Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
-		public string Copyright => base.GetType().Assembly.GetCustomAttribute<AssemblyDescriptionAttribute>().Description;
-		public string DisplayName => base.GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
-		public Version Version => base.GetType().Assembly.GetName().Version;
+		public string Author => GetType().Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
+		public string Copyright => GetType().Assembly.GetCustomAttribute<AssemblyDescriptionAttribute>().Description;
+		public string DisplayName => GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
+		public Version Version => GetType().Assembly.GetName().Version;
 		public Uri WebsiteUri => new Uri("https://ElvoZa.com/pdn");
 	}
 }

@@ -184,46 +184,46 @@ namespace MemeMakerEffect
                 // runs.
                 wrk.Fill(ColorBgra.Transparent);
                 using SolidBrush blackBrush = new SolidBrush(ColorBgra.Black.ToColor());
-                int amountTop1 = Amount2;
+                int topSize = Amount2;
                 // The shadow's outline is the font size divided by 8, which is wider than the
                 // size/9 outline used for the visible text. For a size of 36 this is 4.5 here
                 // against 4 there. The truncated width, 4 pixels, also offsets the shadow down and
                 // to the right.
-                float widthTop = amountTop1 / 8.0f;
-                int amountBottom1 = Amount4;
-                float widthBottom = amountBottom1 / 8.0f;
+                float widthTop = topSize / 8.0f;
+                int bottomSize = Amount4;
+                float widthBottom = bottomSize / 8.0f;
                 using Graphics g = new RenderArgs(wrk).Graphics;
                 // The clip covers the whole work surface, so this layer is built for the full
                 // image and not for one tile.
                 g.SetClip(new Rectangle(0, 0, wrk.Width, wrk.Height));
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 // Set font
-                using Font myFont = new Font("Impact", amountBottom1);
+                using Font myFont = new Font("Impact", bottomSize);
                 using FontFamily impact = new FontFamily("Impact");
 
                 // Local Variables for Meme Maker
-                string localString1 = Amount1;
+                string topText = Amount1;
                 // Upper-casing happens before measuring and drawing so the measured height matches
                 // the drawn text.
-                if (Amount5) localString1 = localString1.ToUpper();
-                string localString2 = Amount3;
-                if (Amount5) localString2 = localString2.ToUpper();
+                if (Amount5) topText = topText.ToUpper();
+                string bottomText = Amount3;
+                if (Amount5) bottomText = bottomText.ToUpper();
                 SizeF size;
                 // Measures the bottom text with the bottom size so the baseline can be lifted by
                 // the text height. That keeps the bottom caption inside the selection's lower
                 // edge.
-                size = g.MeasureString(localString2, myFont);
+                size = g.MeasureString(bottomText, myFont);
 
                 // Store String Positions for Meme Maker
                 int xpot = rect.Left;
                 int ypot = rect.Top;
                 int ypobot = (int)(rect.Bottom - size.Height);
 
-                using StringFormat localFormat1 = new StringFormat();
+                using StringFormat sf = new StringFormat();
 
                 if (Amount6)
                 {
-                    localFormat1.Alignment = StringAlignment.Center;
+                    sf.Alignment = StringAlignment.Center;
                     // With Center alignment, the layout point is the middle of each line, so x
                     // becomes the horizontal centre of the selection.
                     xpot = rect.Width / 2 + rect.Left;
@@ -237,12 +237,12 @@ namespace MemeMakerEffect
 
 
                 objpath.AddString(
-                    localString1,
+                    topText,
                     impact,
                     (int)FontStyle.Regular,
-                    g.DpiY * amountTop1 / 72.0f,
+                    g.DpiY * topSize / 72.0f,
                     new Point(xpot + (int)widthTop, ypot + (int)widthTop),
-                    localFormat1);
+                    sf);
                 // The outline is drawn first and the fill second, so the fill covers the inner
                 // half of the stroke and only the outer half shows as the border.
                 g.DrawPath(drawingPen, objpath);
@@ -251,12 +251,12 @@ namespace MemeMakerEffect
                 objpath.Dispose();
                 objpath = new GraphicsPath();
                 objpath.AddString(
-                    localString2,
+                    bottomText,
                     impact,
                     (int)FontStyle.Regular,
-                    g.DpiY * amountBottom1 / 72.0f,
+                    g.DpiY * bottomSize / 72.0f,
                     new Point(xpot + (int)widthBottom, ypobot + (int)widthBottom),
-                    localFormat1);
+                    sf);
                 g.DrawPath(drawingPen2, objpath);
                 g.FillPath(blackBrush, objpath);
                 objpath.Dispose();
@@ -290,32 +290,32 @@ namespace MemeMakerEffect
             using SolidBrush secondaryBrush = new SolidBrush(sc.ToColor());
             using SolidBrush blackBrush = new SolidBrush(ColorBgra.Black.ToColor());
             using SolidBrush whiteBrush = new SolidBrush(ColorBgra.White.ToColor());
-            Rectangle rect1 = EnvironmentParameters.SelectionBounds;
+            Rectangle selectionBounds = EnvironmentParameters.SelectionBounds;
 
             // Assign colors
-            SolidBrush localBrush = Amount8 ? whiteBrush : blackBrush;
-            SolidBrush localBrush1 = Amount8 ? blackBrush : whiteBrush;
+            SolidBrush outlineBrush = Amount8 ? whiteBrush : blackBrush;
+            SolidBrush fillBrush = Amount8 ? blackBrush : whiteBrush;
             if (Amount7)
             {
-                localBrush = Amount8 ? secondaryBrush : primaryBrush;
-                localBrush1 = Amount8 ? primaryBrush : secondaryBrush;
+                outlineBrush = Amount8 ? secondaryBrush : primaryBrush;
+                fillBrush = Amount8 ? primaryBrush : secondaryBrush;
             }
 
             if (Amount9)
             {
                 // Apply shadow effect
-                GaussianBlurEffect lge = new GaussianBlurEffect();
-                PropertyCollection props1 = lge.CreatePropertyCollection();
-                PropertyBasedEffectConfigToken parms1 =
-                    new PropertyBasedEffectConfigToken(props1);
+                GaussianBlurEffect blurEffect = new GaussianBlurEffect();
+                PropertyCollection blurProps = blurEffect.CreatePropertyCollection();
+                PropertyBasedEffectConfigToken blurToken =
+                    new PropertyBasedEffectConfigToken(blurProps);
                 // The blur radius uses integer division by 16 and depends only on the top text
                 // size. A size of 36 gives radius 2, and any size from 10 to 15 gives radius 0.
-                parms1.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, Amount2 / 16);
+                blurToken.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, Amount2 / 16);
                 // The blur reads the black caption layer from wrk and writes the blurred result
                 // into dst. Only this tile is rendered, so dst briefly holds the shadow alone
                 // before the loop below composites it.
-                lge.SetRenderInfo(parms1, new RenderArgs(dst), new RenderArgs(wrk));
-                lge.Render(new Rectangle[1] { rect }, 0, 1);
+                blurEffect.SetRenderInfo(blurToken, new RenderArgs(dst), new RenderArgs(wrk));
+                blurEffect.Render(new Rectangle[1] { rect }, 0, 1);
 
                 for (int y = rect.Top; y < rect.Bottom; ++y)
                 {
@@ -324,13 +324,13 @@ namespace MemeMakerEffect
                     if (IsCancelRequested) return;
                     for (int x = rect.Left; x < rect.Right; ++x)
                     {
-                        ColorBgra c1 = dst[x, y];
+                        ColorBgra shadow = dst[x, y];
                         // Scales the shadow to 40% opacity, so a fully opaque blurred pixel (255)
                         // becomes 102.
-                        c1.A = (byte)(c1.A * 0.4);
+                        shadow.A = (byte)(shadow.A * 0.4);
                         // Composites the faded shadow over the source pixel with normal blending,
                         // so the picture stays visible through the shadow.
-                        dst[x, y] = normalOp.Apply(src[x, y], c1);
+                        dst[x, y] = normalOp.Apply(src[x, y], shadow);
                     }
                 }
             }
@@ -343,15 +343,15 @@ namespace MemeMakerEffect
 
             // Local Variables for Meme Maker
 
-            string localString1 = Amount1;
-            string localString2 = Amount3;
-            int amountTop1 = Amount2;
-            int amountBottom1 = Amount4;
+            string topText = Amount1;
+            string bottomText = Amount3;
+            int topSize = Amount2;
+            int bottomSize = Amount4;
             // The outline widths here are the size divided by 9. For example, 36 / 9 = 4 pixels.
-            float widthTop = amountTop1 / 9.0f;
-            float widthBottom = amountBottom1 / 9.0f;
-            if (Amount5) localString1 = localString1.ToUpper();
-            if (Amount5) localString2 = localString2.ToUpper();
+            float widthTop = topSize / 9.0f;
+            float widthBottom = bottomSize / 9.0f;
+            if (Amount5) topText = topText.ToUpper();
+            if (Amount5) bottomText = bottomText.ToUpper();
             using Graphics g = new RenderArgs(dst).Graphics;
             // Clipping to this tile lets every tile draw the full captions while changing only its
             // own pixels. The text positions are taken from the whole selection, so neighbouring
@@ -359,68 +359,68 @@ namespace MemeMakerEffect
             g.SetClip(rect);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Set font
-            using Font myFont = new Font("Impact", amountBottom1);
+            using Font myFont = new Font("Impact", bottomSize);
             using FontFamily impact = new FontFamily("Impact");
 
             // The bottom position must match the one used for the shadow layer, so the same font
             // and measurement are used here.
-            SizeF size = new SizeF(g.MeasureString(localString2, myFont));
+            SizeF size = g.MeasureString(bottomText, myFont);
 
             // Store String Positions for Meme Maker
-            int xpot = rect1.Left;
-            int ypot = rect1.Top;
+            int xpot = selectionBounds.Left;
+            int ypot = selectionBounds.Top;
             // The bottom caption's top edge sits one measured text height above the selection's
             // bottom edge.
-            int ypobot = (int)(rect1.Bottom - size.Height);
+            int ypobot = (int)(selectionBounds.Bottom - size.Height);
 
             using StringFormat sf = new StringFormat();
 
             if (Amount6)
             {
                 sf.Alignment = StringAlignment.Center;
-                xpot = rect1.Width / 2 + rect1.Left;
+                xpot = selectionBounds.Width / 2 + selectionBounds.Left;
             }
 
 
             // TOP TEXT DRAW CODE
             {
-                using Pen drawingPen = new Pen(localBrush, widthTop);
+                using Pen drawingPen = new Pen(outlineBrush, widthTop);
                 drawingPen.LineJoin = LineJoin.Round;
 
                 using GraphicsPath objpath = new GraphicsPath();
 
 
                 objpath.AddString(
-                        localString1,
+                        topText,
                         impact,
                         (int)FontStyle.Regular,
-                        (g.DpiY * amountTop1) / 72.0f,
+                        (g.DpiY * topSize) / 72.0f,
                         new Point(xpot, ypot),
                         sf);
                 g.DrawPath(drawingPen, objpath);
                 // As with the shadow, the fill comes after the stroke so the outline shows only
                 // outside the letters.
-                g.FillPath(localBrush1, objpath);
+                g.FillPath(fillBrush, objpath);
             }
             // END TOP TEXT DRAW CODE
 
 
             // BOTTOM TEXT DRAW CODE
             {
-                using Pen drawingPen = new Pen(localBrush, widthBottom);
+                using Pen drawingPen = new Pen(outlineBrush, widthBottom);
                 drawingPen.LineJoin = LineJoin.Round;
 
                 using GraphicsPath objpath = new GraphicsPath();
 
                 objpath.AddString(
-                        localString2,
+                        bottomText,
                         impact,
                         (int)FontStyle.Regular,
-                        (g.DpiY * amountBottom1) / 72.0f,
+                        (g.DpiY * bottomSize) / 72.0f,
                         new Point(xpot, ypobot),
                         sf);
                 g.DrawPath(drawingPen, objpath);
-                g.FillPath(localBrush1, objpath);
+                g.FillPath(fillBrush, objpath);
             }
             // END BOTTOM TEXT DRAW CODE
         }

@@ -117,13 +117,13 @@ namespace TransparencyEffect
             {
                    // GetModuleHandle only finds a module already loaded in this process; it never
                    // loads one, so a zero handle falls back to the default text.
-                   IntPtr hpqdll = GetModuleHandle(libraryName);
-                   if (hpqdll != IntPtr.Zero)
+                   IntPtr resLib = GetModuleHandle(libraryName);
+                   if (resLib != IntPtr.Zero)
                    {
                          StringBuilder sb = new StringBuilder(1024);
                          // LoadString returns the number of characters copied; zero means the
                          // resource id is absent, and the default text is used instead.
-                         if (LoadString(hpqdll, ident, sb, 1024) > 0)
+                         if (LoadString(resLib, ident, sb, 1024) > 0)
                          {
                                return sb.ToString();
                          }
@@ -147,7 +147,6 @@ namespace TransparencyEffect
 					// The output buffer is sized from that stored length, so a wrong header gives
 					// truncated text or trailing zero bytes in the decoded string.
 					byte[] buffer = new byte[totalBytes];
-					Span<byte> span = buffer;
 					// The stream must be rewound after writing, or the gzip reader would start at
 					// the end and read nothing.
 					ms.Position = 0;
@@ -157,7 +156,7 @@ namespace TransparencyEffect
 						int dataRead = 0;
 						// A single Read may return fewer bytes than asked, so reading repeats
 						// until the buffer is full or the stream ends.
-						while (dataRead < span.Length)
+						while (dataRead < buffer.Length)
 						{
 							int byteCount = gzip.Read(buffer, dataRead, buffer.Length - dataRead);
 							if (byteCount == 0)
@@ -177,14 +176,11 @@ namespace TransparencyEffect
             
 			private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
 			{
-                Assembly _asm = Assembly.GetExecutingAssembly();
-
-                var assembly = _asm;
-                string resourceFile = helpContent;
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 string contents = "";
                 // The resource name comes from WindowHelpContent and must match the embedded
                 // resource's full name; a missing resource gives a null stream.
-                using (Stream stream = assembly.GetManifestResourceStream(resourceFile))
+                using (Stream stream = assembly.GetManifestResourceStream(helpContent))
                 using (StreamReader reader = new StreamReader(stream))
                 contents =  reader.ReadToEnd();
 
@@ -241,7 +237,7 @@ namespace TransparencyEffect
                         rtb_HelpBox.BorderStyle = BorderStyle.None;
                         // The font family is copied from the current selection font and only the
                         // size is changed to 10 points.
-                        rtb_HelpBox.Font = new System.Drawing.Font(rtb_HelpBox.SelectionFont.Name, (float)10.0);
+                        rtb_HelpBox.Font = new System.Drawing.Font(rtb_HelpBox.SelectionFont.Name, 10f);
 	                    rtb_HelpBox.LinkClicked += new LinkClickedEventHandler(rtb_LinkClicked);
                         // The box is made writable only while the Rtf text is assigned, then
                         // locked again so the help cannot be edited.
@@ -364,13 +360,13 @@ namespace TransparencyEffect
                     // Bail out fast if something caused PDN to cancel
                     if (IsCancelRequested) return;
                 	// Set the pointer to the start of the rectangle for guaranteed speed
-                	ColorBgra* medianPtr_src = src.GetPointPointerUnchecked(rect.Left, y);
+                	ColorBgra* srcPtr = src.GetPointPointerUnchecked(rect.Left, y);
                 	// Destination pointer walks in step with the source pointer, so both surfaces
                 	// must share the same layout for this rectangle.
-                	ColorBgra* medianPtr_dst = dst.GetPointPointerUnchecked(rect.Left, y);
+                	ColorBgra* dstPtr = dst.GetPointPointerUnchecked(rect.Left, y);
                     for (int x = rect.Left; x < rect.Right; ++x)
                     {
-                        ColorBgra value = *medianPtr_src;
+                        ColorBgra value = *srcPtr;
                         // if this is a transparent pixel
                         if (value.A == 0)   
                         {
@@ -418,10 +414,10 @@ namespace TransparencyEffect
                                value = ColorBgra.FromBgraClamped (value.B, value.G, value.R, (value.A + (value.A * (Amount1 / 100.0f))));
                             }
                         }
-                        *medianPtr_dst = value;
+                        *dstPtr = value;
                         // Both pointers advance once per pixel so they stay on the same column.
-                        ++medianPtr_src;
-                        ++medianPtr_dst;
+                        ++srcPtr;
+                        ++dstPtr;
                     } // for x
                 } // for y
             } // Render

@@ -128,9 +128,8 @@ namespace FillFromFileEffect
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
             var asm = Assembly.GetExecutingAssembly();
-            string name = helpContent;
             string rtz = "";
-            using (var stream = asm.GetManifestResourceStream(name))
+            using (var stream = asm.GetManifestResourceStream(helpContent))
             {
                 using (var reader = new StreamReader(stream))
                 {
@@ -433,24 +432,24 @@ namespace FillFromFileEffect
                     // 150 samples source column 50 at zoom 1.
                     float xmsel = x - (Xoffset * w);
                     float ymsel = y1 - (Yoffset * h);
-                    float z = xmsel * (float)Zoom;
-                    float Z = ymsel * (float)Zoom;
+                    float sampleX = xmsel * (float)Zoom;
+                    float sampleY = ymsel * (float)Zoom;
                     // Rounding the sample position to a whole pixel turns the bilinear lookup into
                     // nearest-neighbour, so pixels stay sharp when zoomed in.
                     if (Amount4)
                     {
-                        z = (float)(Math.Round((double)z));
-                        Z = (float)(Math.Round((double)Z));
+                        sampleX = (float)Math.Round(sampleX);
+                        sampleY = (float)Math.Round(sampleY);
                     }
                     if (Amount5 == (byte)Amount5Options.Amount5Option1)
                     {
                         // Outside the picture this plain sample repeats no tile, which leaves a
                         // single copy.
-                        c = img.GetBilinearSample(z, Z); // use to force 1 image
+                        c = img.GetBilinearSample(sampleX, sampleY); // use to force 1 image
                     }
                     else
                     {
-                        c = GetBilinearSampleWrappedWithMode(img, z, Z, Amount5);
+                        c = GetBilinearSampleWrappedWithMode(img, sampleX, sampleY, Amount5);
                     }
                     *dstPtr = c;
                     ++srcPtr;
